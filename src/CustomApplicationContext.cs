@@ -123,7 +123,7 @@ namespace LASWebServer
             if (service != null)
             {
                 if(service.Status.Equals(ServiceControllerStatus.Stopped) || service.Status.Equals(ServiceControllerStatus.StopPending) ||
-                    service2.Status.Equals(ServiceControllerStatus.Stopped) || service2.Status.Equals(ServiceControllerStatus.StopPending))
+                    (service2 != null && (service2.Status.Equals(ServiceControllerStatus.Stopped) || service2.Status.Equals(ServiceControllerStatus.StopPending))))
                 {
                     contextMenuStrip.Items.Add("&Start Service", null, this.startService_Click);
                 }
@@ -210,6 +210,7 @@ namespace LASWebServer
                 {
                     if (service.Status.Equals(ServiceControllerStatus.Stopped) || service.Status.Equals(ServiceControllerStatus.StopPending))
                     {
+                        service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
                         service.Start();
                         service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                     }
@@ -231,6 +232,7 @@ namespace LASWebServer
                 {
                     if (service2.Status.Equals(ServiceControllerStatus.Stopped) || service2.Status.Equals(ServiceControllerStatus.StopPending))
                     {
+                        service2.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
                         service2.Start();
                         service2.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                     }
@@ -250,8 +252,9 @@ namespace LASWebServer
                     MessageBox.Show("Sysazo web server has been started successfully.", "LDSP Report Viewer");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
 
@@ -307,8 +310,9 @@ namespace LASWebServer
                     MessageBox.Show("Sysazo web server has been stopped successfully.", "LDSP Report Viewer");
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
             }
         }
 

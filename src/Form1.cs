@@ -16,6 +16,7 @@ namespace LASWebServer
         /// </summary>
         Thread workerThread;
         System.Timers.Timer tmr;
+        Exception restartError;
         private object Locker_Label2 = new object();
         private object Locker_lepideapache = new object();
         public Form1()
@@ -136,6 +137,7 @@ namespace LASWebServer
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
+                return;
             }
            
             //Hide the buttons and show the wait message while the services are restarted
@@ -149,15 +151,17 @@ namespace LASWebServer
             
             try
             {
+                restartError = null;
                 workerThread = new Thread(new ThreadStart(RestartService));
                 workerThread.Start();
                 // Spins until the worker has started, so the first timer tick cannot mistake a
                 // not-yet-started thread for a finished one.
-                do { } while (!workerThread.IsAlive);
+                do { } while ((workerThread.ThreadState & ThreadState.Unstarted) != 0);
                 // Polls the worker instead of joining it, so the dialog's message loop keeps
-                // running during the restart.
+                // running during the restart. The timer raises Elapsed on this form's thread.
                 tmr = new System.Timers.Timer();
                 tmr.Interval = 500;
+                tmr.SynchronizingObject = this;
                 tmr.Elapsed += tmr_Elapsed;
                 tmr.Start();
             }
@@ -169,9 +173,10 @@ namespace LASWebServer
 
         /// <summary>
         /// Runs on the worker thread under Locker_lepideapache. Each service is started if it is
-        /// stopped or stopping, and otherwise stopped and started again, with up to 60 s allowed
+        /// stopped or stopping (once it has stopped), and otherwise stopped and started again, with up to 60 s allowed
         /// for each wait. LDSPapache goes first. Any exception, including a wait timeout, ends the
-        /// whole sequence silently, so lepidemysql is skipped when the LDSPapache step throws.
+        /// whole sequence, so lepidemysql is skipped when the LDSPapache step throws. The exception
+        /// is kept in restartError and shown in place of the success message.
         /// </summary>
         void RestartService()
         {
@@ -185,6 +190,7 @@ namespace LASWebServer
                     {
                         if (service.Status.Equals(ServiceControllerStatus.Stopped) || service.Status.Equals(ServiceControllerStatus.StopPending))
                         {
+                            service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
                             service.Start();
                             service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                         }
@@ -203,6 +209,7 @@ namespace LASWebServer
                     {
                         if (service2.Status.Equals(ServiceControllerStatus.Stopped) || service2.Status.Equals(ServiceControllerStatus.StopPending))
                         {
+                            service2.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(60));
                             service2.Start();
                             service2.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(60));
                         }
@@ -217,8 +224,9 @@ namespace LASWebServer
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                restartError = ex;
             }
         }
 
@@ -238,7 +246,7 @@ namespace LASWebServer
                     {
                         MessageBox.Show(ex.Message);
                     }
-                    MessageBox.Show("Port settings updated successfully.", "LDSP Report Viewer");
+                    MessageBox.Show(restartError == null ? "Port settings updated successfully." : restartError.Message, "LDSP Report Viewer");
                     lock (Locker_Label2)
                     {
                         label2.Visible = false;
@@ -262,8 +270,7 @@ namespace LASWebServer
         }
 
         /// <summary>
-        /// Returns false when any active TCP connection uses this local port. Sockets that are only
-        /// listening are not in this list and so are not counted.
+        /// Returns false when any active TCP connection or listener uses this local port.
         /// </summary>
         public static bool IsPortAvailable(int port)
         {
@@ -284,6 +291,7 @@ namespace LASWebServer
                     break;
                 }
             }
+            isAvailable = isAvailable && !Array.Exists(ipGlobalProperties.GetActiveTcpListeners(), endPoint => endPoint.Port == port);
             return isAvailable;
         }
 

@@ -21,7 +21,7 @@ namespace LASWebServer
             if (service != null)
             {
                 if (service.Status.Equals(ServiceControllerStatus.Stopped) || service.Status.Equals(ServiceControllerStatus.StopPending) ||
-                    service2.Status.Equals(ServiceControllerStatus.Stopped) || service2.Status.Equals(ServiceControllerStatus.StopPending))
+                    (service2 != null && (service2.Status.Equals(ServiceControllerStatus.Stopped) || service2.Status.Equals(ServiceControllerStatus.StopPending))))
                 {
                     CustomApplicationContext.StartService();
                 }

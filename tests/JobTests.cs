@@ -39,8 +39,8 @@ namespace LASWebServer.Tests
             return target.GetType().GetField(name, Members).GetValue(target);
         }
 
-        // Runs act while a timer answers each message box with answer and records its text, and
-        // hands the port dialog to onDialog once it shows.
+        // Runs act while a timer answers each message box with answer and records its text, marked
+        // when the box is not on this thread, and hands the port dialog to onDialog once it shows.
         static List<string> Answering(DialogResult answer, Action act, Action<Form1> onDialog = null)
         {
             var texts = new List<string>();
@@ -60,7 +60,7 @@ namespace LASWebServer.Tests
                     }
                     else if (form.GetType().Name == "MessageBoxForm")
                     {
-                        texts.Add((string)Field(form, "msgbox_text"));
+                        texts.Add((form.InvokeRequired ? "off the UI thread: " : "") + (string)Field(form, "msgbox_text"));
                         form.BeginInvoke((Action)(() => form.DialogResult = answer));
                     }
                 }
@@ -110,11 +110,16 @@ namespace LASWebServer.Tests
             ((Button)Field(dialog, button)).PerformClick();
         }
 
+        static Process Launch()
+        {
+            return Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "LASWebServer.exe") + "\" 0") { UseShellExecute = false });
+        }
+
         [Fact]
         public void StartUpWithZeroStartsStoppedServicesAndStaysInTheTray()
         {
             Install("Stopped", "Stopped");
-            using (Process program = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Dir, "LASWebServer.exe") + "\" 0") { UseShellExecute = false }))
+            using (Process program = Launch())
             {
                 for (int i = 0; i < 100 && Lines("lepidemysql").Last() != "Running"; i++)
                 {
@@ -130,6 +135,19 @@ namespace LASWebServer.Tests
                 Assert.Equal(new[] { "Stopped", "Running" }, Lines("lepidemysql"));
                 Assert.True(running);
             }
+            // A running web server with no database installed is left as it is.
+            Install("Running", "Running");
+            File.Delete(Path.Combine(Dir, "services", "lepidemysql"));
+            using (Process program = Launch())
+            {
+                bool running = !program.WaitForExit(3000);
+                if (running)
+                {
+                    program.Kill();
+                }
+                Assert.True(running);
+            }
+            Assert.Equal(new[] { "Running" }, Lines("LDSPapache"));
         }
 
         [Fact]
@@ -139,6 +157,8 @@ namespace LASWebServer.Tests
             ApplicationContext context = Start();
             Assert.Equal(new[] { "&Show User Login", "-", "&Start Service", "&Port Settings", "-", "&Exit" }, Entries(context));
             Install("Running", "Running");
+            Assert.Equal(new[] { "&Show User Login", "-", "&Stop Service", "&Port Settings", "-", "&Exit" }, Entries(context));
+            File.Delete(Path.Combine(Dir, "services", "lepidemysql"));
             Assert.Equal(new[] { "&Show User Login", "-", "&Stop Service", "&Port Settings", "-", "&Exit" }, Entries(context));
             File.Delete(Path.Combine(Dir, "services", "LDSPapache"));
             Assert.Equal(new[] { "&Show User Login", "-", "&Start Service", "&Port Settings", "-", "&Exit" }, Entries(context));
@@ -224,10 +244,23 @@ namespace LASWebServer.Tests
             free.Start();
             string port = ((IPEndPoint)free.LocalEndpoint).Port.ToString();
             free.Stop();
-            Assert.Equal(new[] { "Port settings updated successfully." }, Click(context, "&Port Settings", DialogResult.OK, dialog => Enter(dialog, port)));
+            // A file with no Listen line can't be rewritten: its error is shown and nothing restarts.
+            Assert.Equal(new[] { "String cannot be of zero length.\nParameter name: oldValue", "Port settings updated successfully." }, Click(context, "&Port Settings", DialogResult.OK, dialog =>
+            {
+                File.WriteAllText(Conf, "ServerRoot .\n");
+                Enter(dialog, port);
+                File.WriteAllText(Conf, "ServerRoot .\nListen 8080\n");
+                Enter(dialog, port);
+            }));
             Assert.Equal("ServerRoot .\nListen " + port + "\n", File.ReadAllText(Conf));
             Assert.Equal(new[] { "Running", "Stopped", "Running" }, Lines("LDSPapache"));
             Assert.Equal(new[] { "Running", "Stopped", "Running" }, Lines("lepidemysql"));
+            // A service that fails in the restart is reported in place of the success message.
+            Assert.Equal(new[] { "Requested value 'Paused' was not found." }, Click(context, "&Port Settings", DialogResult.OK, dialog =>
+            {
+                File.AppendAllText(Path.Combine(Dir, "services", "lepidemysql"), "Paused\n");
+                Enter(dialog, port);
+            }));
             context.ExitThread();
         }
 
