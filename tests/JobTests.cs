@@ -255,7 +255,7 @@ namespace LASWebServer.Tests
             Assert.Equal("ServerRoot .\nListen " + port + "\n", File.ReadAllText(Conf));
             Assert.Equal(new[] { "Running", "Stopped", "Running" }, Lines("LDSPapache"));
             Assert.Equal(new[] { "Running", "Stopped", "Running" }, Lines("lepidemysql"));
-            // A service that fails in the restart is reported in place of the success message.
+            // A database whose state can't be read fails the restart: that error shows, not success.
             Assert.Equal(new[] { "Requested value 'Paused' was not found." }, Click(context, "&Port Settings", DialogResult.OK, dialog =>
             {
                 File.AppendAllText(Path.Combine(Dir, "services", "lepidemysql"), "Paused\n");
