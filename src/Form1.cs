@@ -284,7 +284,6 @@ namespace LASWebServer
 
             for (int i = 0; i < tcpConnInfoArray.Length; i++)
             {
-                string str = tcpConnInfoArray[i].LocalEndPoint.ToString();
                 if (tcpConnInfoArray[i].LocalEndPoint.Port == port)
                 {
                     isAvailable = false;
