@@ -8,12 +8,12 @@ using System.Collections.Generic;
 
 namespace LASWebServer
 {
+    /// <summary>
+    /// Port settings dialog. It shows the port from the first "Listen " line of httpd.conf,
+    /// writes a new one and restarts both services.
+    /// </summary>
     public partial class Form1 : Form
     {
-        /// <summary>
-        /// Port settings dialog. It shows the port from the first "Listen " line of httpd.conf,
-        /// writes a new one and restarts both services.
-        /// </summary>
         Thread workerThread;
         System.Timers.Timer tmr;
         Exception restartError;
